@@ -73,14 +73,21 @@ namespace InstallNative
                     proc.OutputDataReceived += (sender, e) =>
                     {
                         // Each line is flushed at once, so the log keeps ngen's output even if the
-                        // tool is killed midway.
-                        logfile.WriteLine(e.Data);
-                        logfile.Flush();
+                        // tool is killed midway. Both handlers lock the writer, as the output and
+                        // error lines arrive on separate threads.
+                        lock (logfile)
+                        {
+                            logfile.WriteLine(e.Data);
+                            logfile.Flush();
+                        }
                     };
                     proc.ErrorDataReceived += (sender, e) =>
                     {
-                        logfile.WriteLine(e.Data);
-                        logfile.Flush();
+                        lock (logfile)
+                        {
+                            logfile.WriteLine(e.Data);
+                            logfile.Flush();
+                        }
                     };
                     proc.Start();
                     // Both streams are read asynchronously before waiting, so neither redirected
